@@ -24,11 +24,13 @@ namespace Microsoft.Web.WebView2.WinForms {
       CoreWebView2 core=await CoreWebView2.Create(this.environment,ui);
       core.Frame=ShowFrame; CoreWebView2=core;
       await Viewport();
-      await core.Call("Page.startScreencast",new JObject{["format"]="jpeg",["quality"]=85,["everyNthFrame"]=1});
     }
-    Task Viewport() {
-      return CoreWebView2.Call("Emulation.setDeviceMetricsOverride",new JObject{["width"]=Math.Max(1,ClientSize.Width),
+    // Headless Chromium sends no frame for a resize alone, so the screencast restarts to show the new size.
+    async Task Viewport() {
+      await CoreWebView2.Call("Emulation.setDeviceMetricsOverride",new JObject{["width"]=Math.Max(1,ClientSize.Width),
         ["height"]=Math.Max(1,ClientSize.Height),["deviceScaleFactor"]=1,["mobile"]=false});
+      await CoreWebView2.Call("Page.stopScreencast");
+      await CoreWebView2.Call("Page.startScreencast",new JObject{["format"]="jpeg",["quality"]=85,["everyNthFrame"]=1});
     }
     void ShowFrame(byte[] data) {
       Bitmap next;
