@@ -13,11 +13,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Web.WebView2.Core {
-  public enum CoreWebView2WebErrorStatus { Unknown=0, CertificateIsInvalid=5, ServerUnreachable=6, Timeout=7,
-    ConnectionAborted=9, ConnectionReset=10, Disconnected=11, CannotConnect=12, HostNameNotResolved=13,
-    OperationCanceled=14, UnexpectedError=16 }
+  public enum CoreWebView2WebErrorStatus { Unknown=0, OperationCanceled=14 }
   public enum CoreWebView2ScriptDialogKind { Alert, Confirm, Prompt, Beforeunload }
-  public enum CoreWebView2WebResourceContext { All, Document, Stylesheet, Image, Media, Font, Script, XmlHttpRequest, Fetch, Other=16 }
+  public enum CoreWebView2WebResourceContext { All, Document }
 
   public class CoreWebView2NavigationStartingEventArgs {
     internal CoreWebView2NavigationStartingEventArgs(string uri){Uri=uri;}
@@ -206,7 +204,7 @@ namespace Microsoft.Web.WebView2.Core {
     readonly Cdp cdp; readonly SynchronizationContext ui;
     readonly string target, session;
     readonly Queue<KeyValuePair<string,JObject>> queue=new Queue<KeyValuePair<string,JObject>>();
-    readonly List<Tuple<string,Regex,CoreWebView2WebResourceContext>> filters=new List<Tuple<string,Regex,CoreWebView2WebResourceContext>>();
+    readonly List<Regex> filters=new List<Regex>();
     readonly Dictionary<string,string> frames=new Dictionary<string,string>();
     readonly Dictionary<int,string> contexts=new Dictionary<int,string>();
     readonly Queue<bool> windowsHandled=new Queue<bool>(); readonly Queue<string> windows=new Queue<string>();
@@ -247,7 +245,7 @@ namespace Microsoft.Web.WebView2.Core {
         view.Call("Runtime.addBinding",new JObject{["name"]="__wv2post"}),
         view.Call("Page.addScriptToEvaluateOnNewDocument",new JObject{["source"]=Shim}),
         view.Call("Emulation.setFocusEmulationEnabled",new JObject{["enabled"]=true}),
-        view.Call("Fetch.enable",new JObject{["patterns"]=new JArray(Pattern(null,"Document"))}));
+        view.Call("Fetch.enable",new JObject{["patterns"]=new JArray(new JObject{["requestStage"]="Request",["resourceType"]="Document"})}));
       return view;
     }
     internal Task<JObject> Call(string method,JObject args=null){ return cdp.Call(method,args,session); }
@@ -278,21 +276,10 @@ namespace Microsoft.Web.WebView2.Core {
       JObject args=string.IsNullOrEmpty(parametersAsJson)?new JObject():(JObject)Cdp.Parse(parametersAsJson);
       return (await Call(methodName,args)).ToString(Formatting.None);
     }
+    // Only document requests are intercepted (Fetch.enable in Create), so every filter applies to documents.
     public void AddWebResourceRequestedFilter(string uri,CoreWebView2WebResourceContext resourceContext) {
-      filters.Add(Tuple.Create(uri,new Regex("^"+Regex.Escape(uri).Replace("\\*",".*")+"$"),resourceContext));
-      if(resourceContext==CoreWebView2WebResourceContext.Document)return;
-      var patterns=new JArray(Pattern(null,"Document"));
-      foreach(var f in filters)if(f.Item3!=CoreWebView2WebResourceContext.Document)
-        patterns.Add(Pattern(f.Item1,f.Item3==CoreWebView2WebResourceContext.All?null:ResourceType(f.Item3)));
-      Call("Fetch.enable",new JObject{["patterns"]=patterns});
+      filters.Add(new Regex("^"+Regex.Escape(uri).Replace("\\*",".*")+"$"));
     }
-    static JObject Pattern(string url,string type) {
-      var pattern=new JObject{["requestStage"]="Request"};
-      if(url!=null)pattern["urlPattern"]=url;
-      if(type!=null)pattern["resourceType"]=type;
-      return pattern;
-    }
-    static string ResourceType(CoreWebView2WebResourceContext c){ return c==CoreWebView2WebResourceContext.XmlHttpRequest?"XHR":c.ToString(); }
 
     // Socket thread: frames go straight to the control, everything else is replayed in order on the UI thread.
     void Received(string method,JObject args) {
@@ -376,13 +363,8 @@ namespace Microsoft.Web.WebView2.Core {
       pending=false; committed=false;
       Raise(NavigationCompleted,new CoreWebView2NavigationCompletedEventArgs(ok,ok?CoreWebView2WebErrorStatus.Unknown:status));
     }
-    static readonly string[] Errors={"ABORTED","NAME_NOT_RESOLVED","TIMED_OUT","CERT","CONNECTION_REFUSED","CONNECTION_RESET","INTERNET_DISCONNECTED"};
-    static readonly CoreWebView2WebErrorStatus[] Statuses={CoreWebView2WebErrorStatus.OperationCanceled,CoreWebView2WebErrorStatus.HostNameNotResolved,
-      CoreWebView2WebErrorStatus.Timeout,CoreWebView2WebErrorStatus.CertificateIsInvalid,CoreWebView2WebErrorStatus.CannotConnect,
-      CoreWebView2WebErrorStatus.ConnectionReset,CoreWebView2WebErrorStatus.Disconnected};
     static CoreWebView2WebErrorStatus Status(string error) {
-      int i=Array.FindIndex(Errors,e=>(error??"").Contains(e));
-      return i<0?CoreWebView2WebErrorStatus.Unknown:Statuses[i];
+      return (error??"").Contains("ABORTED")?CoreWebView2WebErrorStatus.OperationCanceled:CoreWebView2WebErrorStatus.Unknown;
     }
     // Page events come from the renderer, so the browser's history may lag: look again shortly after.
     async Task History(bool always) {
@@ -414,7 +396,7 @@ namespace Microsoft.Web.WebView2.Core {
         }
       }
       CoreWebView2WebResourceResponse response=null;
-      if(filters.Any(f=>(f.Item3==CoreWebView2WebResourceContext.All || ResourceType(f.Item3)==type) && f.Item2.IsMatch(url))) {
+      if(filters.Any(f=>f.IsMatch(url))) {
         var e=new CoreWebView2WebResourceRequestedEventArgs(url);
         Raise(WebResourceRequested,e); response=e.Response;
       }
