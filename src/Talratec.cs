@@ -48,8 +48,7 @@ internal class TalratecDesktop {
       graphics.SmoothingMode=SmoothingMode.AntiAlias;
       graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
       if(Selected||(hovering&&Enabled)||Focused){
-        Color hover=TalratecDesktop.colors.Hover;
-        using(SolidBrush brush=new SolidBrush(hover))
+        using(SolidBrush brush=new SolidBrush(TalratecDesktop.colors.Hover))
         using(GraphicsPath path=new GraphicsPath()){
           int r=Width-1,b=Height-1,radius=Math.Min(7,Math.Min(r,b)/2);
           path.AddArc(0,0,radius*2,radius*2,180,90);
@@ -230,10 +229,9 @@ internal class TalratecDesktop {
         string browserProfile=fixture
           ? System.IO.Path.Combine(Root,"fixture-pinterest")
           : System.IO.Path.Combine(Data,"browser-profile");
-        WebView2 left=canvas;
-        CoreWebView2Environment left_environment=
+        CoreWebView2Environment canvasEnvironment=
           await CoreWebView2Environment.CreateAsync(null,canvasProfile);
-        await left.EnsureCoreWebView2Async(left_environment);
+        await canvas.EnsureCoreWebView2Async(canvasEnvironment);
         canvas.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled=false;
         canvas.CoreWebView2.ScriptDialogOpening+=ShowScriptDialog;
         await canvas.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
@@ -256,10 +254,9 @@ internal class TalratecDesktop {
           "  if (document.documentElement) start();\n"+
           "  else document.addEventListener('DOMContentLoaded', start, {once:true});\n"+
           " })();");
-        WebView2 right=pins;
-        CoreWebView2Environment right_environment=
+        CoreWebView2Environment browserEnvironment=
           await CoreWebView2Environment.CreateAsync(null,browserProfile);
-        await right.EnsureCoreWebView2Async(right_environment);
+        await pins.EnsureCoreWebView2Async(browserEnvironment);
         pins.CoreWebView2.Settings.IsWebMessageEnabled=false;
         pins.CoreWebView2.SourceChanged+=(p,a)=>{
           Uri uri;
@@ -735,7 +732,7 @@ internal class TalratecDesktop {
               form.DrawToBitmap(image,form.ClientRectangle);
               image.Save(System.IO.Path.Combine(Root,dark?"shortcut-dialog-dark.png":"shortcut-dialog-light.png"));
             }
-            ((Button)form.AcceptButton).PerformClick();
+            form.AcceptButton.PerformClick();
             if(form.DialogResult!=DialogResult.OK)
               throw new Exception("Add shortcut dialog rejected test URL");
           } catch(Exception ex) { failure=ex; form.Close(); }
@@ -949,7 +946,7 @@ internal class TalratecDesktop {
                 using(Bitmap image=new Bitmap(dialog.Width,dialog.Height))
                   { dialog.DrawToBitmap(image,dialog.ClientRectangle);
                     image.Save(System.IO.Path.Combine(Root,night?"reload-dialog-dark.png":"reload-dialog-light.png")); }
-                ((Button)dialog.AcceptButton).PerformClick();
+                dialog.AcceptButton.PerformClick();
               } else foreach(Control control in dialog.Controls) {
                 Button button=control as Button;
                 if(button!=null && button.DialogResult==DialogResult.OK)
