@@ -917,9 +917,7 @@ internal class TalratecDesktop {
     Environment.ExitCode=0;
   }
   async static Task VerifyScriptDialogs() {
-    bool[] reloadModes={false,true};
-    for(int mode=0;mode<reloadModes.Length;mode++) {
-      bool night=reloadModes[mode];
+    foreach(bool night in new[]{false,true}) {
       window.SetTheme(night);
       await canvas.CoreWebView2.ExecuteScriptAsync(
         "window.reloadSentinel='unsaved work';window.onbeforeunload=e=>{e.preventDefault();e.returnValue='';}");
@@ -930,18 +928,14 @@ internal class TalratecDesktop {
       EventHandler<CoreWebView2NavigationCompletedEventArgs> completeCount=
         (s,e)=>completed++;
       canvas.CoreWebView2.NavigationCompleted+=completeCount;
-      for(int keep=0;keep<2;keep++) {
-        bool confirm=keep==1;
+      foreach(bool confirm in new[]{false,true}) {
         TaskCompletionSource<bool> selected=new TaskCompletionSource<bool>();
-        EventHandler choose=null;
-        System.Windows.Forms.Timer choose_timer=new System.Windows.Forms.Timer();
-        choose_timer.Interval=60;
-        using(choose_timer) {
-          choose=delegate{
+        using(System.Windows.Forms.Timer chooser=new System.Windows.Forms.Timer{Interval=60}) {
+          chooser.Tick+=delegate{
             foreach(Form form in Application.OpenForms) {
               ScriptDialog dialog=form as ScriptDialog;
               if(dialog==null)continue;
-              choose_timer.Stop();
+              chooser.Stop();
               if(!confirm) {
                 using(Bitmap image=new Bitmap(dialog.Width,dialog.Height))
                   { dialog.DrawToBitmap(image,dialog.ClientRectangle);
@@ -955,8 +949,7 @@ internal class TalratecDesktop {
               selected.TrySetResult(true); break;
             }
           };
-          choose_timer.Tick+=choose;
-          choose_timer.Start(); canvas.CoreWebView2.Reload(); await Until(()=>selected.Task.IsCompleted);
+          chooser.Start(); canvas.CoreWebView2.Reload(); await Until(()=>selected.Task.IsCompleted);
         }
         if(confirm) {
           await Until(()=>completed>0);
@@ -977,15 +970,13 @@ internal class TalratecDesktop {
     Record("Themed reload: Enter/cancel preserves unsaved content; explicit leave reloads; light/dark and alert/confirm/prompt passed");
   }
   async static Task VerifyPageDialog(string script,bool accept,string expected) {
-    bool seen=false; EventHandler choose=null;
-    System.Windows.Forms.Timer choose_timer=new System.Windows.Forms.Timer();
-    choose_timer.Interval=60;
-    using(choose_timer) {
-    choose=delegate{
+    bool seen=false;
+    using(System.Windows.Forms.Timer chooser=new System.Windows.Forms.Timer{Interval=60}) {
+    chooser.Tick+=delegate{
       foreach(Form form in Application.OpenForms) {
         ScriptDialog dialog=form as ScriptDialog;
         if(dialog==null)continue;
-        choose_timer.Stop(); seen=true;
+        chooser.Stop(); seen=true;
         if(dialog.Input!=null)dialog.Input.Text="edited";
         foreach(Control control in dialog.Controls) {
           Button button=control as Button;
@@ -995,7 +986,7 @@ internal class TalratecDesktop {
         break;
       }
     };
-    choose_timer.Tick+=choose; choose_timer.Start();
+    chooser.Start();
     string actual=await canvas.CoreWebView2.ExecuteScriptAsync(script);
     if(!seen || actual!=expected) throw new Exception("Script dialog semantics changed: "+actual);
     }
