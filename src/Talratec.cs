@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 internal class TalratecDesktop {
   private sealed class MaterialSite {
     public readonly string Name, Home, Domain, Logo;
-    public TalratecDesktop.DockButton Button;
+    public DockButton Button;
     public MaterialSite(string name, string home, string domain, string logo) {
       Name=name; Home=home; Domain=domain; Logo=logo;
     }
@@ -23,11 +23,11 @@ internal class TalratecDesktop {
 
   private sealed class ShortcutMenuRenderer : ToolStripProfessionalRenderer {
     protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e){
-      using(SolidBrush brush=new SolidBrush(e.Item.Selected?TalratecDesktop.colors.Hover:TalratecDesktop.colors.Surface))
+      using(SolidBrush brush=new SolidBrush(e.Item.Selected?colors.Hover:colors.Surface))
         e.Graphics.FillRectangle(brush,new Rectangle(Point.Empty,e.Item.Size));
     }
     protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e){
-      using(Pen pen=new Pen(TalratecDesktop.colors.Line))
+      using(Pen pen=new Pen(colors.Line))
         e.Graphics.DrawRectangle(pen,0,0,e.ToolStrip.Width-1,e.ToolStrip.Height-1);
     }
   }
@@ -48,7 +48,7 @@ internal class TalratecDesktop {
       graphics.SmoothingMode=SmoothingMode.AntiAlias;
       graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
       if(Selected||(hovering&&Enabled)||Focused){
-        using(SolidBrush brush=new SolidBrush(TalratecDesktop.colors.Hover))
+        using(SolidBrush brush=new SolidBrush(colors.Hover))
         using(GraphicsPath path=new GraphicsPath()){
           int r=Width-1,b=Height-1,radius=Math.Min(7,Math.Min(r,b)/2);
           path.AddArc(0,0,radius*2,radius*2,180,90);
@@ -58,22 +58,22 @@ internal class TalratecDesktop {
           path.CloseFigure();
           graphics.FillPath(brush,path);
           if(Selected||Focused)
-            using(Pen pen=new Pen(Focused?TalratecDesktop.colors.Primary:TalratecDesktop.colors.Line)) graphics.DrawPath(pen,path);
+            using(Pen pen=new Pen(Focused?colors.Primary:colors.Line)) graphics.DrawPath(pen,path);
         }
       }
       if(Image!=null){
         int size=Math.Min(18,Math.Min(Width-8,Height-8));
         if(size < 8) return;
         Rectangle bounds=new Rectangle((Width-size)/2,(Height-size)/2,size,size);
-        if(TalratecDesktop.dark) graphics.FillEllipse(Brushes.White,Rectangle.Inflate(bounds,2,2));
+        if(dark) graphics.FillEllipse(Brushes.White,Rectangle.Inflate(bounds,2,2));
         graphics.DrawImage(Image,bounds);
       } else if(!string.IsNullOrEmpty(Monogram)) {
         Rectangle bounds=new Rectangle((Width-20)/2,(Height-20)/2,20,20);
-        using(SolidBrush brush=new SolidBrush(TalratecDesktop.colors.Subtle)) graphics.FillEllipse(brush,bounds);
-        TextRenderer.DrawText(graphics,Monogram,Font,bounds,TalratecDesktop.colors.Text,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
+        using(SolidBrush brush=new SolidBrush(colors.Subtle)) graphics.FillEllipse(brush,bounds);
+        TextRenderer.DrawText(graphics,Monogram,Font,bounds,colors.Text,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
       } else {
       graphics.TranslateTransform((Width-16)/2f,(Height-16)/2f);
-      Color color=Enabled?TalratecDesktop.colors.Text:TalratecDesktop.colors.Muted;
+      Color color=Enabled?colors.Text:colors.Muted;
       using(Pen pen=new Pen(color,1.5f){StartCap=LineCap.Round,EndCap=LineCap.Round,LineJoin=LineJoin.Round}) {
         if(Glyph=="home") graphics.DrawLines(pen,new[]{new Point(2,8),new Point(8,3),new Point(14,8),new Point(12,8),new Point(12,13),new Point(4,13),new Point(4,8)});
         else if(Glyph=="reload") {
