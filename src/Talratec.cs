@@ -211,7 +211,7 @@ internal class TalratecDesktop {
     sources.ClientSizeChanged+=(s,e)=>FitShortcuts();
     toolbar.Controls.Add(navigation,0,0); toolbar.Controls.Add(siteBar,0,1);
     RebuildShortcuts();
-    toolbar.Paint+=(s,e)=>{using(Pen pen=new Pen(dark?Color.FromArgb(54,54,54):Color.FromArgb(225,225,230)))e.Graphics.DrawLine(pen,0,toolbar.Height-1,toolbar.Width,toolbar.Height-1);};
+    toolbar.Paint+=(s,e)=>{using(Pen pen=new Pen(colors.Line))e.Graphics.DrawLine(pen,0,toolbar.Height-1,toolbar.Width,toolbar.Height-1);};
     UpdateToolbar();
     dock.Controls.Add(toolbar);
     window.Controls.Add(canvas); window.Controls.Add(dock); dock.BringToFront();
@@ -538,8 +538,8 @@ internal class TalratecDesktop {
     };
     if(site.Logo!=null) {
       using(System.IO.Stream stream=typeof(TalratecDesktop).Assembly.GetManifestResourceStream(site.Logo+".png"))
-      using(Bitmap loaded=new Bitmap(stream))
-      button.Image=new Bitmap(loaded);
+      using(Bitmap resource=new Bitmap(stream))
+      button.Image=new Bitmap(resource);
     } else button.Monogram=StringInfo.GetNextTextElement(site.Name).ToUpperInvariant();
     button.MouseUp+=(s,e)=>{if(e.Button==MouseButtons.Right)ShowShortcutMenu(button,site);};
     button.KeyDown+=(s,e)=>{
@@ -557,8 +557,8 @@ internal class TalratecDesktop {
   }
   static void FitShortcuts() {
     if(more==null)return;
-    int width=Math.Max(1,sources.ClientSize.Width/ShortcutWidth);
-    int direct=shortcuts.Count<=width?shortcuts.Count:width-1;
+    int capacity=Math.Max(1,sources.ClientSize.Width/ShortcutWidth);
+    int direct=shortcuts.Count<=capacity?shortcuts.Count:capacity-1;
     sources.SuspendLayout();
     for(int i=0;i<shortcuts.Count;i++)shortcuts[i].Visible=i<direct;
     more.Visible=direct<shortcuts.Count;
@@ -664,10 +664,10 @@ internal class TalratecDesktop {
     menu.Show(more,new Point(0,more.Height));
   }
   static DockButton MakeShortcut(string glyph,string name,Action action) {
-    DockButton b=new DockButton { Glyph=glyph,AccessibleName=name,Size=new Size(30,34),
+    DockButton button=new DockButton { Glyph=glyph,AccessibleName=name,Size=new Size(30,34),
       Margin=new Padding(1,0,1,0)};
-    b.Click+=(s,e)=>action();
-    ToolbarTips.SetToolTip(b,name); return b;
+    button.Click+=(s,e)=>action();
+    ToolbarTips.SetToolTip(button,name); return button;
   }
   static void UpdateToolbar() {
     colors=DesktopWindow.Palette.Load(dark);
@@ -686,10 +686,10 @@ internal class TalratecDesktop {
     foreach(Control item in navigation.Controls)item.Invalidate();
     toolbar.Invalidate(); location.Invalidate();
   }
-  static DockButton ButtonFor(TableLayoutPanel bar,int i,string glyph,string name,Action action) {
+  static DockButton ButtonFor(TableLayoutPanel bar,int column,string glyph,string name,Action action) {
     DockButton button=MakeShortcut(glyph,name,action); button.Dock=DockStyle.Fill;
     button.Margin=new Padding(1,0,1,1);
-    bar.Controls.Add(button,i,0); return button;
+    bar.Controls.Add(button,column,0); return button;
   }
   static void Record(string message) {
     string status=fixture?Root:Data;
